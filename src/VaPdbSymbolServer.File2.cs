@@ -1,0 +1,106 @@
+using System;
+using System.Diagnostics;
+using System.Management;
+using System.Runtime.CompilerServices;
+using System.Runtime.Serialization.Json;
+using System.Security.AccessControl;
+using System.Security.Principal;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.Threading;
+using Microsoft.Win32;
+using TelvoVanSoftware.PdbSymbolServer;
+
+/// <summary>
+/// This class implements the Visual Assist PDB Symbol Server.
+/// </summary>
+internal class SymbolServerLauncher
+{
+	/// <summary>
+	/// Set only by CheckParentProcess; its Id names the pipe and its exit stops the server.
+	/// </summary>
+	private static Process module_visualstudio_process;
+
+	/// <summary>
+	/// Starts unsignaled so Main blocks until SignalShutdown sets it.
+	/// </summary>
+	private static ManualResetEvent stop_event = new ManualResetEvent(false);
+
+	/// <summary>
+	/// Main function for the Visual Assist Symbol Server.
+	/// It checks if the parent process is an accepted one and creates a unique server connection string.
+	/// </summary>
+	private static void Main(string[] args)
+	{
+		// Without an accepted parent there is no process Id for the pipe name, so nothing starts.
+		if (!SymbolServerLauncher.CheckParentProcess())
+		{
+			return;
+		}
+		ServiceHost serviceHost = new ServiceHost(typeof(PdbSymbolServerImpl), new Uri[0]);
+		// No transport security; access rests on the local named pipe alone.
+		NetNamedPipeBinding netNamedPipeBinding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None)
+		{
+			TransferMode = TransferMode.Streamed
+		};
+		string text = SymbolsServerConstants.symbolsserver_pipe_name_base;
+		// One pipe per parent process, so each IDE instance gets its own server.
+		text += module_visualstudio_process.Id;
+		serviceHost.AddServiceEndpoint(typeof(IPdbSymbolsServer), netNamedPipeBinding, text);
+		try
+		{
+			serviceHost.Open();
+			// Blocks until the parent exits; any failure to open or close ends Main silently.
+			stop_event.WaitOne();
+			serviceHost.Close();
+		}
+		catch (Exception)
+		{
+		}
+	}
+
+	internal static void SignalShutdown()
+	{
+		stop_event.Set();
+	}
+
+	private static bool CheckParentProcess()
+	{
+		try
+		{
+			uint? num = null;
+			string queryString = string.Format("SELECT ParentProcessId FROM Win32_Process WHERE ProcessId = " + Process.GetCurrentProcess().Id, new object[0]);
+			ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher("root\\CIMV2", queryString);
+			foreach (ManagementBaseObject item in managementObjectSearcher.Get())
+			{
+				// Only the first result is read; an empty result leaves num null and the check
+				// fails.
+				num = (uint)item["ParentProcessId"];
+				break;
+			}
+			if (num.HasValue)
+			{
+				module_visualstudio_process = Process.GetProcessById((int)num.Value);
+				if (module_visualstudio_process != null)
+				{
+					string text = module_visualstudio_process.MainModule.ModuleName.ToLower();
+					// Shells and the desktop launcher are refused; any other parent is accepted.
+					if (text != "explorer.exe" && text != "powershell.exe" && text != "cmd.exe")
+					{
+						// Exited is raised only when EnableRaisingEvents is true.
+						module_visualstudio_process.EnableRaisingEvents = true;
+						module_visualstudio_process.Exited += delegate
+						{
+							SignalShutdown();
+						};
+						return true;
+					}
+				}
+			}
+		}
+		catch (Exception)
+		{
+		}
+		return false;
+	}
+}
