@@ -9,7 +9,7 @@ using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Threading;
 using Microsoft.Win32;
-using TelvoVanSoftware.PdbSymbolServer;
+using DradaVia.PdbSymbolServer;
 
 /// <summary>
 /// This class implements the Visual Assist PDB Symbol Server.
