@@ -687,11 +687,11 @@ internal class PdbSymbolLoader : SymbolLoaderBase, IDisposable
                             {
                                 try
                                 {
-                                    sbType.AppendFormat("[0x{1:x}]", vType.count);
+                                    sbType.AppendFormat("[0x{0:x}]", vType.count);
                                 }
                                 catch (Exception)
                                 {
-                                    sbType.AppendFormat("[0x{1:x}]", vType.length / (vType.type.length != 0 ? vType.type.length : 1));
+                                    sbType.AppendFormat("[0x{0:x}]", vType.length / (vType.type.length != 0 ? vType.type.length : 1));
                                 }
                             }
                         }
@@ -983,8 +983,8 @@ internal class PdbSymbolLoader : SymbolLoaderBase, IDisposable
             {
                 IMAGE_EXPORT_DIRECTORY exp_dir = ReadStructure<IMAGE_EXPORT_DIRECTORY>(export_sectionData, vIMAGE_DIRECTORY_ENTRY_EXPORT.VirtualAddress - export_section_headeraddress);
 
-                // This cap bounds the tables read below at 16384 entries. Exceeding it throws, the
-                // catch swallows it, and no export unit is recorded.
+                // This cap bounds the name tables read below at 16384 entries. Exceeding it throws,
+                // the catch swallows it, and no export unit is recorded.
                 const uint shouldnt_be_more_than = 0x4000u;
                 // Only entries that have a name slot are walked.
                 uint Number_Of_Exports = Math.Min(exp_dir.NumberOfFunctions, exp_dir.NumberOfNames);
@@ -993,7 +993,8 @@ internal class PdbSymbolLoader : SymbolLoaderBase, IDisposable
 
                 // All three tables are read from the section that holds the export directory. If
                 // one lies elsewhere, the read throws and the catch skips all exports.
-                uint[] functions = ReadArray<uint>(export_sectionData, Number_Of_Exports, exp_dir.AddressOfFunctions - export_section_headeraddress);
+                // The name ordinals index the whole address table.
+                uint[] functions = ReadArray<uint>(export_sectionData, exp_dir.NumberOfFunctions, exp_dir.AddressOfFunctions - export_section_headeraddress);
                 ushort[] ordinals = ReadArray<ushort>(export_sectionData, Number_Of_Exports, exp_dir.AddressOfNameOrdinals - export_section_headeraddress);
                 uint[] names = ReadArray<uint>(export_sectionData, Number_Of_Exports, exp_dir.AddressOfNames - export_section_headeraddress);
 
@@ -1052,6 +1053,8 @@ internal class PdbSymbolLoader : SymbolLoaderBase, IDisposable
                 // Any exception in this loop stops all remaining descriptors. DLLs read so far
                 // stay recorded.
                 UInt32 import_index = 0;
+                // Lookup entries are as wide as ImageBase: 4 bytes in PE32, 8 in PE32+.
+                uint entry_size = (uint)Marshal.SizeOf(typeof(T).GetField("ImageBase").FieldType);
 
                 while (true)
                 {
@@ -1078,7 +1081,7 @@ internal class PdbSymbolLoader : SymbolLoaderBase, IDisposable
                     UInt32 address = imp_dsc.FirstThunk;
                     while (true)
                     {
-                        // Each entry is read as 4 bytes. A zero entry ends this DLL's list.
+                        // An entry's low 4 bytes are read. A zero entry ends this DLL's list.
                         UInt32 iordinal_or_name = ReadStructure<UInt32>(import_sectionData, _index);
                         if (iordinal_or_name == 0)
                             break;
@@ -1096,14 +1099,14 @@ internal class PdbSymbolLoader : SymbolLoaderBase, IDisposable
                         string name_of_func = ReadNullTerminatedString(iin_sectionData, iordinal_or_name + 2);
                         ImportSymbol imp_fnc = new ImportSymbol();
                         // The recorded address is the RVA of the address-table slot. It advances
-                        // by 4 bytes per entry alongside _index.
+                        // by the entry's width alongside _index.
                         imp_fnc.address.rva = address;
                         imp_fnc.name = name_of_func + " @ " + name_of_dll;
                         imp_fnc.unitname = imports_label;
                         if (!ub.Symbols.ContainsKey(imp_fnc.name))
                             ub.Symbols[imp_fnc.name] = imp_fnc;
-                        _index += (uint)Marshal.SizeOf(iordinal_or_name.GetType());
-                        address += (uint)Marshal.SizeOf(iordinal_or_name.GetType());
+                        _index += entry_size;
+                        address += entry_size;
                     }
 
                     if (ub.Symbols.Count > 0)
