@@ -13,7 +13,11 @@ internal static class Samples
 
 	internal static PdbSymbolServerImpl.Reply Ask(string path, bool split_units)
 	{
-		Stream json = new PdbSymbolServerImpl().GetSymbols(Path.Combine(folder, path), split_units);
+		return Read(new PdbSymbolServerImpl().GetSymbols(Path.Combine(folder, path), split_units));
+	}
+
+	internal static PdbSymbolServerImpl.Reply Read(Stream json)
+	{
 		return (PdbSymbolServerImpl.Reply)new DataContractJsonSerializer(typeof(PdbSymbolServerImpl.Reply)).ReadObject(json);
 	}
 
