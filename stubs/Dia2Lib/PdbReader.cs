@@ -13,7 +13,7 @@ namespace Dia2Lib
 		private const string msf_magic = "Microsoft C/C++ MSF 7.00\r\n\x1a" + "DS\0\0\0";
 
 		// CodeView symbol record kinds.
-		private const ushort S_END = 0x0006, S_FRAMEPROC = 0x1012, S_THUNK32 = 0x1102, S_BLOCK32 = 0x1103,
+		private const ushort S_FRAMEPROC = 0x1012, S_THUNK32 = 0x1102, S_BLOCK32 = 0x1103,
 			S_WITH32 = 0x1104, S_CONSTANT = 0x1107, S_LDATA32 = 0x110c, S_GDATA32 = 0x110d, S_PUB32 = 0x110e,
 			S_LPROC32 = 0x110f, S_GPROC32 = 0x1110, S_LTHREAD32 = 0x1112, S_GTHREAD32 = 0x1113,
 			S_PROCREF = 0x1125, S_LPROCREF = 0x1127, S_SEPCODE = 0x1132, S_COMPILE3 = 0x113c,
