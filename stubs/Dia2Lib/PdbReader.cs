@@ -147,7 +147,7 @@ namespace Dia2Lib
 			for (int i = 0; i < modules.Count; i++)
 				exe.children.Add(ReadCompiland(i));
 			byte[] b = symbol_records;
-			foreach (int o in Records(b, 0, b.Length))
+			foreach (int o in Scope(b, 0, b.Length))
 			{
 				ushort kind = U16(b, o + 2);
 				if (kind == S_PUB32)
@@ -475,12 +475,6 @@ namespace Dia2Lib
 				if (scope_openers.Contains(U16(b, o + 2)))
 					o = I32(b, o + 8);
 			}
-		}
-
-		private static IEnumerable<int> Records(byte[] b, int start, int end)
-		{
-			for (int o = start; o + 4 <= end; o += 2 + U16(b, o))
-				yield return o;
 		}
 
 		/// <summary>
