@@ -84,8 +84,6 @@ internal class PdbSymbolLoader : SymbolLoaderBase, IDisposable
     /// </summary>
     private void Parse(ref bool? is_mgd, bool bUnitsNotSplitted = true)
     {
-        // Order matters: functions are read before CompilandDetails, so the details' managed flag
-        // is assigned last for each compiland.
         SymTagEnum[] symtags =
         {
             SymTagEnum.SymTagFunction,
@@ -177,11 +175,9 @@ internal class PdbSymbolLoader : SymbolLoaderBase, IDisposable
                                                 "Compiled with /bzalign: {0}", v.isDataAligned == 0 ? "yes" : "no"));
                                             sb.AppendLine(String.Format(
                                                 "Managed code present: {0}", v.hasManagedCode != 0 ? "yes" : "no"));
-                                            // This is assigned, not combined. A later compiland's
-                                            // details can turn a true set by earlier functions
-                                            // back to false, and later functions can set it to
-                                            // true again.
-                                            is_mgd = (v.hasManagedCode != 0);
+                                            // Combined, so a later native compiland keeps a true
+                                            // set by an earlier managed one.
+                                            is_mgd = (is_mgd == true) || (v.hasManagedCode != 0);
                                             sb.AppendLine(String.Format(
                                                 "Compiled with /GS: {0}", v.hasSecurityChecks != 0 ? "yes" : "no"));
                                             sb.AppendLine(String.Format(
@@ -624,7 +620,7 @@ internal class PdbSymbolLoader : SymbolLoaderBase, IDisposable
                     }
                 case SymTagEnum.SymTagPointerType:
                     {
-                        if (SymbolHelpers.EnsureValue<BasicType>(vType.baseType, BasicType.btNoType) == BasicType.btNoType)
+                        if (vType.type == null)
                             return "?";
                         string typeDef = GetDataType(vType.type);
                         if (SymbolHelpers.IsNullOrEmpty(typeDef))
@@ -642,11 +638,12 @@ internal class PdbSymbolLoader : SymbolLoaderBase, IDisposable
                     }
                 case SymTagEnum.SymTagArrayType:
                     {
-                        if (SymbolHelpers.EnsureValue<BasicType>(vType.baseType, BasicType.btNoType) == BasicType.btNoType)
+                        if (vType.type == null)
                             return "?";
                         string typeDef = GetDataType(vType.type);
                         if (SymbolHelpers.IsNullOrEmpty(typeDef))
                             return "?";
+                        sbType.Append(typeDef);
                         // Each dimension prints as "[lower..upper]", for example "[0..9]". A
                         // dimension with a bound lacking a name prints "[]".
                         try

@@ -87,12 +87,13 @@ internal class SymbolServerLauncher
 					// Shells and the desktop launcher are refused; any other parent is accepted.
 					if (text != "explorer.exe" && text != "powershell.exe" && text != "cmd.exe")
 					{
-						// Exited is raised only when EnableRaisingEvents is true.
-						module_visualstudio_process.EnableRaisingEvents = true;
+						// Exited is raised only when EnableRaisingEvents is true. The handler is
+						// attached first, so a parent that exits in between still stops the server.
 						module_visualstudio_process.Exited += delegate
 						{
 							SignalShutdown();
 						};
+						module_visualstudio_process.EnableRaisingEvents = true;
 						return true;
 					}
 				}

@@ -34,6 +34,8 @@ public class PdbSymbolsTests
 		Assert.Equal(Data.Location.Const, answer.location);
 		Assert.Equal(Data.Location.TLS, symbols.OfType<Data>().Single(d => d.name == "tls_value").location);
 		Assert.Equal("struct Point", symbols.OfType<Data>().Single(d => d.name == "origin").type);
+		Assert.Equal("int *", symbols.OfType<Data>().Single(d => d.name == "global_pointer").type);
+		Assert.StartsWith("int", symbols.OfType<Data>().Single(d => d.name == "global_array").type);
 		Assert.Equal(0x1000u, symbols.OfType<PublicSymbol>().Single(p => p.name == "?add@@YAHHH@Z").address.rva);
 
 		Thunk thunk = Samples.Ask("main.pdb", false).symbols.OfType<Thunk>().Single(t => t.name.StartsWith("lib_sum "));
@@ -54,8 +56,10 @@ public class PdbSymbolsTests
 		Assert.Equal(DradaVia.PdbSymbolServer.File.ChecksumType.MD5, source.checksum_type);
 		Assert.Equal(MD5.Create().ComputeHash(System.IO.File.ReadAllBytes(Path.Combine(Samples.folder, "lib.cpp"))), source.checksum);
 
-		unit = Samples.Unit(Samples.Ask("env.pdb", true), "env.obj");
-		Assert.Equal("cwd = ." + Environment.NewLine + "src = env.cpp" + Environment.NewLine, unit.Path);
+		PdbSymbolServerImpl.Reply env = Samples.Ask("env.pdb", true);
+		Assert.Equal("cwd = ." + Environment.NewLine + "src = env.cpp" + Environment.NewLine, Samples.Unit(env, "env.obj").Path);
+		// A native compiland after a managed one leaves the module managed.
+		Assert.True(env.is_managed);
 	}
 
 	[Fact]
