@@ -620,8 +620,6 @@ internal class PdbSymbolLoader : SymbolLoaderBase, IDisposable
                     }
                 case SymTagEnum.SymTagPointerType:
                     {
-                        if (vType.type == null)
-                            return "?";
                         string typeDef = GetDataType(vType.type);
                         if (SymbolHelpers.IsNullOrEmpty(typeDef))
                             return "?";
@@ -638,8 +636,6 @@ internal class PdbSymbolLoader : SymbolLoaderBase, IDisposable
                     }
                 case SymTagEnum.SymTagArrayType:
                     {
-                        if (vType.type == null)
-                            return "?";
                         string typeDef = GetDataType(vType.type);
                         if (SymbolHelpers.IsNullOrEmpty(typeDef))
                             return "?";
