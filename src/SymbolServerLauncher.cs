@@ -11,6 +11,7 @@ using System.Threading;
 using Microsoft.Win32;
 using DradaVia.PdbSymbolServer;
 
+
 /// <summary>
 /// This class implements the Visual Assist PDB Symbol Server.
 /// </summary>
@@ -37,16 +38,16 @@ internal class SymbolServerLauncher
 		{
 			return;
 		}
-		ServiceHost serviceHost = new ServiceHost(typeof(PdbSymbolServerImpl), new Uri[0]);
+		ServiceHost serviceHost = new ServiceHost(typeof(PdbSymbolServerImpl));
 		// No transport security; access rests on the local named pipe alone.
 		NetNamedPipeBinding netNamedPipeBinding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None)
 		{
 			TransferMode = TransferMode.Streamed
 		};
-		string text = SymbolsServerConstants.symbolsserver_pipe_name_base;
+		string pipeAddress = SymbolsServerConstants.symbolsserver_pipe_name_base;
 		// One pipe per parent process, so each IDE instance gets its own server.
-		text += module_visualstudio_process.Id;
-		serviceHost.AddServiceEndpoint(typeof(IPdbSymbolsServer), netNamedPipeBinding, text);
+		pipeAddress += module_visualstudio_process.Id;
+		serviceHost.AddServiceEndpoint(typeof(IPdbSymbolsServer), netNamedPipeBinding, pipeAddress);
 		try
 		{
 			serviceHost.Open();
@@ -68,24 +69,24 @@ internal class SymbolServerLauncher
 	{
 		try
 		{
-			uint? num = null;
-			string queryString = string.Format("SELECT ParentProcessId FROM Win32_Process WHERE ProcessId = " + Process.GetCurrentProcess().Id, new object[0]);
+			uint? parentProcessId = null;
+			string queryString = "SELECT ParentProcessId FROM Win32_Process WHERE ProcessId = " + Process.GetCurrentProcess().Id;
 			ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher("root\\CIMV2", queryString);
 			foreach (ManagementBaseObject item in managementObjectSearcher.Get())
 			{
-				// Only the first result is read; an empty result leaves num null and the check
-				// fails.
-				num = (uint)item["ParentProcessId"];
+				// Only the first result is read; an empty result leaves parentProcessId null and
+				// the check fails.
+				parentProcessId = (uint)item["ParentProcessId"];
 				break;
 			}
-			if (num.HasValue)
+			if (parentProcessId.HasValue)
 			{
-				module_visualstudio_process = Process.GetProcessById((int)num.Value);
+				module_visualstudio_process = Process.GetProcessById((int)parentProcessId.Value);
 				if (module_visualstudio_process != null)
 				{
-					string text = module_visualstudio_process.MainModule.ModuleName.ToLower();
+					string moduleName = module_visualstudio_process.MainModule.ModuleName.ToLower();
 					// Shells and the desktop launcher are refused; any other parent is accepted.
-					if (text != "explorer.exe" && text != "powershell.exe" && text != "cmd.exe")
+					if (moduleName != "explorer.exe" && moduleName != "powershell.exe" && moduleName != "cmd.exe")
 					{
 						// Exited is raised only when EnableRaisingEvents is true. The handler is
 						// attached first, so a parent that exits in between still stops the server.
