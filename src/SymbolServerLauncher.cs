@@ -1,16 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.Management;
-using System.Runtime.CompilerServices;
-using System.Runtime.Serialization.Json;
-using System.Security.AccessControl;
-using System.Security.Principal;
 using System.ServiceModel;
-using System.ServiceModel.Channels;
 using System.Threading;
-using Microsoft.Win32;
 using DradaVia.PdbSymbolServer;
-
 
 /// <summary>
 /// This class implements the Visual Assist PDB Symbol Server.
