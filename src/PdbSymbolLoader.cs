@@ -316,21 +316,21 @@ internal class PdbSymbolLoader : SymbolLoaderBase, IDisposable
                                                 // @params keeps its prior value.
                                                 v.findChildren(SymTagEnum.SymTagData, null, 0, out enumRefParameterType);
 
-                                                StringBuilder sb111 = new StringBuilder();
+                                                StringBuilder sbParams = new StringBuilder();
                                                 foreach (IDiaSymbol param in enumRefParameterType)
                                                 {
                                                     if (param.dataKind == 3 /*param*/ && !SymbolHelpers.IsNullOrEmpty(param.name))
                                                     {
 
-                                                        if (sb111.Length > 0)
+                                                        if (sbParams.Length > 0)
                                                         {
-                                                            sb111.Append(", ");
+                                                            sbParams.Append(", ");
                                                         }
-                                                        sb111.Append(param.name);
+                                                        sbParams.Append(param.name);
                                                     }
 
                                                 }
-                                                function.@params = sb111.ToString();
+                                                function.@params = sbParams.ToString();
 
                                             }
                                             catch (Exception)
