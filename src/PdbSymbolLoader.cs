@@ -311,15 +311,15 @@ internal class PdbSymbolLoader : SymbolLoaderBase, IDisposable
                                             {
 
                                                 // Parameters are the SymTagData children whose
-                                                // dataKind is 3 and that have a name. They are
-                                                // joined as "a, b, c". If the enumeration fails,
-                                                // @params keeps its prior value.
+                                                // dataKind is DataIsParam and that have a name.
+                                                // They are joined as "a, b, c". If the enumeration
+                                                // fails, @params keeps its prior value.
                                                 v.findChildren(SymTagEnum.SymTagData, null, 0, out enumRefParameterType);
 
                                                 StringBuilder sbParams = new StringBuilder();
                                                 foreach (IDiaSymbol param in enumRefParameterType)
                                                 {
-                                                    if (param.dataKind == 3 /*param*/ && !SymbolHelpers.IsNullOrEmpty(param.name))
+                                                    if (param.dataKind == (uint)DataKind.DataIsParam && !SymbolHelpers.IsNullOrEmpty(param.name))
                                                     {
 
                                                         if (sbParams.Length > 0)
