@@ -397,13 +397,12 @@ internal class PdbSymbolLoader : SymbolLoaderBase, IDisposable
 
                                             data.type = GetDataType(v.type, data.location.HasFlag(Data.Location.Const));
 
-                                            string _symbolKey = data.undecorated_name;
-                                            if (ub.Symbols.ContainsKey(_symbolKey))
+                                            if (ub.Symbols.ContainsKey(data.undecorated_name))
                                                 throw new DuplicatedSymbol.DuplicateSymbolException()
                                                 {
                                                     Duplicate = data
                                                 };
-                                            ub.Symbols.Add(_symbolKey, data);
+                                            ub.Symbols.Add(data.undecorated_name, data);
                                         } break;
                                     case SymTagEnum.SymTagPublicSymbol:
                                         {
@@ -418,13 +417,12 @@ internal class PdbSymbolLoader : SymbolLoaderBase, IDisposable
                                             publicsymbol.undecorated_name = SymbolHelpers.NullIfEmpty(v.undecoratedName) ?? publicsymbol.name;
                                             publicsymbol.length = v.length;
 
-                                            string _symbolKey = publicsymbol.undecorated_name;
-                                            if (ub.Symbols.ContainsKey(_symbolKey))
+                                            if (ub.Symbols.ContainsKey(publicsymbol.undecorated_name))
                                                 throw new DuplicatedSymbol.DuplicateSymbolException()
                                                 {
                                                     Duplicate = publicsymbol
                                                 };
-                                            ub.Symbols.Add(_symbolKey, publicsymbol);
+                                            ub.Symbols.Add(publicsymbol.undecorated_name, publicsymbol);
                                         } break;
                                     case SymTagEnum.SymTagBlock:
                                         break;
