@@ -957,16 +957,16 @@ internal class PdbSymbolLoader : SymbolLoaderBase, IDisposable
             ((dynamic)opt_ex_hdr).DataDirectory[(int)ImageDirectoryEntry.IMAGE_DIRECTORY_ENTRY_IMPORT];
 
         // calculate the file offset of the section headers
-        uint virtual_size = (uint)_dos_header.e_lfanew
+        uint section_headers_offset = (uint)_dos_header.e_lfanew
             + (uint)Marshal.SizeOf(_nt_headers.Signature.GetType())
             + (uint)Marshal.SizeOf(typeof(IMAGE_FILE_HEADER))
             + (uint)_nt_headers.FileHeader.SizeOfOptionalHeader;
 
         uint export_section_headeraddress;
-        byte[] export_sectionData = ReadSectionFromVirtualAddress(br, ref _nt_headers, virtual_size, vIMAGE_DIRECTORY_ENTRY_EXPORT.VirtualAddress, out export_section_headeraddress);
+        byte[] export_sectionData = ReadSectionFromVirtualAddress(br, ref _nt_headers, section_headers_offset, vIMAGE_DIRECTORY_ENTRY_EXPORT.VirtualAddress, out export_section_headeraddress);
 
         uint import_section_headeraddress;
-        byte[] import_sectionData = ReadSectionFromVirtualAddress(br, ref _nt_headers, virtual_size, vIMAGE_DIRECTORY_ENTRY_IMPORT.VirtualAddress, out import_section_headeraddress);
+        byte[] import_sectionData = ReadSectionFromVirtualAddress(br, ref _nt_headers, section_headers_offset, vIMAGE_DIRECTORY_ENTRY_IMPORT.VirtualAddress, out import_section_headeraddress);
 
         if (vIMAGE_DIRECTORY_ENTRY_EXPORT.Size > 0 && export_sectionData != null)
         {
@@ -1078,7 +1078,7 @@ internal class PdbSymbolLoader : SymbolLoaderBase, IDisposable
                             break;
 
                         uint iins_addr;
-                        byte[] iin_sectionData = ReadSectionFromVirtualAddress(br, ref _nt_headers, virtual_size, iordinal_or_name, out iins_addr);
+                        byte[] iin_sectionData = ReadSectionFromVirtualAddress(br, ref _nt_headers, section_headers_offset, iordinal_or_name, out iins_addr);
                         // An entry that falls inside no section ends this DLL's list early.
                         if (iin_sectionData == null)
                             break;
@@ -1118,19 +1118,19 @@ internal class PdbSymbolLoader : SymbolLoaderBase, IDisposable
     }
 
     /// <summary>
-    /// Scans the section table at virtual_size for the section whose range [VirtualAddress,
-    /// VirtualAddress + VirtualSize) holds address, and returns its raw bytes.
+    /// Scans the section table at section_headers_offset for the section whose range
+    /// [VirtualAddress, VirtualAddress + VirtualSize) holds address, and returns its raw bytes.
     /// section_headeraddress is set to that section's VirtualAddress, so callers subtract it to
     /// turn an RVA into an index. For example, with a section at 0x2000, RVA 0x2150 becomes index
     /// 0x150. Address 0, no match, or any exception returns null.
     /// </summary>
     private static byte[] ReadSectionFromVirtualAddress(BinaryReader br,
-        ref IMAGE_NT_HEADERS image_nt_headers, uint virtual_size, uint address, out uint section_headeraddress)
+        ref IMAGE_NT_HEADERS image_nt_headers, uint section_headers_offset, uint address, out uint section_headeraddress)
     {
         section_headeraddress = 0;
         try
         {
-            br.BaseStream.Seek(virtual_size, SeekOrigin.Begin);
+            br.BaseStream.Seek(section_headers_offset, SeekOrigin.Begin);
             for (int i = 0; i < image_nt_headers.FileHeader.NumberOfSections; i++)
             {
                 IMAGE_SECTION_HEADER vSection_header = ReadStructure<IMAGE_SECTION_HEADER>(
