@@ -164,7 +164,7 @@ internal class PdbSymbolLoader : SymbolLoaderBase, IDisposable
                                                     "Language: {0}", (CV_CFL_LANG)v.language));
                                             if (SymbolHelpers.IsDefined<CV_CPU_TYPE_e>((int)v.platform))
                                                 sb.AppendLine(String.Format(
-                                                    "Target processor: {0}", (CV_CPU_TYPE_e)(int)v.platform));
+                                                    "Target processor: {0}", (CV_CPU_TYPE_e)v.platform));
                                             sb.AppendLine(String.Format(
                                                 "Compiled for edit and continue: {0}", v.editAndContinueEnabled != 0 ? "yes" : "no"));
                                             sb.AppendLine(String.Format(
@@ -957,10 +957,10 @@ internal class PdbSymbolLoader : SymbolLoaderBase, IDisposable
             ((dynamic)opt_ex_hdr).DataDirectory[(int)ImageDirectoryEntry.IMAGE_DIRECTORY_ENTRY_IMPORT];
 
         // calculate the file offset of the section headers
-        uint section_headers_offset = (uint)_dos_header.e_lfanew
+        uint section_headers_offset = _dos_header.e_lfanew
             + (uint)Marshal.SizeOf(_nt_headers.Signature.GetType())
             + (uint)Marshal.SizeOf(typeof(IMAGE_FILE_HEADER))
-            + (uint)_nt_headers.FileHeader.SizeOfOptionalHeader;
+            + _nt_headers.FileHeader.SizeOfOptionalHeader;
 
         uint export_section_headeraddress;
         byte[] export_sectionData = ReadSectionFromVirtualAddress(br, ref _nt_headers, section_headers_offset, vIMAGE_DIRECTORY_ENTRY_EXPORT.VirtualAddress, out export_section_headeraddress);
@@ -989,7 +989,7 @@ internal class PdbSymbolLoader : SymbolLoaderBase, IDisposable
                 ushort[] ordinals = ReadArray<ushort>(export_sectionData, Number_Of_Exports, exp_dir.AddressOfNameOrdinals - export_section_headeraddress);
                 uint[] names = ReadArray<uint>(export_sectionData, Number_Of_Exports, exp_dir.AddressOfNames - export_section_headeraddress);
 
-                string[] name_of_exp_fncs = new string[(int)Number_Of_Exports];
+                string[] name_of_exp_fncs = new string[Number_Of_Exports];
                 for (uint i = 0; i < Number_Of_Exports; i++)
                     try
                     {
