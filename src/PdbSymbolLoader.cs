@@ -208,28 +208,28 @@ internal class PdbSymbolLoader : SymbolLoaderBase, IDisposable
                                         break;
                                     case SymTagEnum.SymTagThunk:
                                         {
-                                            Thunk function = new Thunk();
+                                            Thunk thunk = new Thunk();
                                             if (SymbolHelpers.IsNullOrEmpty(v.name))
                                                 continue;
 
-                                            function.address.rva = v.relativeVirtualAddress;
-                                            function.address.seg = v.addressSection;
-                                            function.address.offset = v.addressOffset;
+                                            thunk.address.rva = v.relativeVirtualAddress;
+                                            thunk.address.seg = v.addressSection;
+                                            thunk.address.offset = v.addressOffset;
                                             // The address is part of the key, so thunks that share
                                             // a name but sit at different addresses do not
                                             // collide.
-                                            function.name = String.Format("{0} {1}", v.name, function.address.ToString());
+                                            thunk.name = String.Format("{0} {1}", v.name, thunk.address.ToString());
 
-                                            function.target_address.rva = v.targetRelativeVirtualAddress;
-                                            function.target_address.seg = v.targetSection;
-                                            function.target_address.offset = v.targetOffset;
+                                            thunk.target_address.rva = v.targetRelativeVirtualAddress;
+                                            thunk.target_address.seg = v.targetSection;
+                                            thunk.target_address.offset = v.targetOffset;
 
-                                            if (ub.Symbols.ContainsKey(function.name))
+                                            if (ub.Symbols.ContainsKey(thunk.name))
                                                 throw new DuplicatedSymbol.DuplicateSymbolException()
                                                 {
-                                                    Duplicate = function
+                                                    Duplicate = thunk
                                                 };
-                                            ub.Symbols.Add(function.name, function);
+                                            ub.Symbols.Add(thunk.name, thunk);
                                         } break;
                                     case SymTagEnum.SymTagFunction:
                                         {
@@ -1086,7 +1086,7 @@ internal class PdbSymbolLoader : SymbolLoaderBase, IDisposable
                         // After this subtraction the value is an offset within that section. It
                         // points at a 2-byte hint, and the name starts right after the hint.
                         iordinal_or_name -= iins_addr;
-                        UInt16 iordinal = ReadStructure<UInt16>(iin_sectionData, iordinal_or_name);
+                        UInt16 hint = ReadStructure<UInt16>(iin_sectionData, iordinal_or_name);
                         string name_of_func = ReadNullTerminatedString(iin_sectionData, iordinal_or_name + 2);
                         ImportSymbol imp_fnc = new ImportSymbol();
                         // The recorded address is the RVA of the address-table slot. It advances
